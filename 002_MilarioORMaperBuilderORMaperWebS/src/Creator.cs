@@ -1,0 +1,168 @@
+using System;
+using System.Data.OleDb;
+using System.Reflection;
+using Milario.ORMaperBuilder.ORMaperWebServiceBase;
+using System.Collections;
+
+namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
+{
+    public class Creator : OperatorBase
+    {
+        public Creator(DbConnectPool.Connection AConn)
+            : base(AConn)
+        { }
+
+        public TableRow CreateImageRow(TableRow ARow)
+        {
+            TableAttribute[] tas = (TableAttribute[])ARow.GetType().GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.TableAttribute"), false);
+            string sql = @"Insert into " + tas[0].TableName + " ";
+            string FieldName = string.Empty;
+            string FieldValue = string.Empty;
+            string PkVal = string.Empty;
+            FieldInfo[] fis = ARow.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
+            string SelectSql = string.Empty;
+            FieldInfo _AutoField = null;
+            Hashtable ht = new Hashtable();
+            foreach (FieldInfo fi in fis)
+            {
+                if (fi.Name.Trim().ToUpper() != "KEYS")
+                {
+                    FieldAttribute[] fas = (FieldAttribute[])fi.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
+                    if (fas != null)
+                    {
+                        string val = string.Empty;
+                        if (fas[0].FieldType == "N")
+                            val = DbOperator.GetFieldsValue(fi, ARow).ToString();
+                        else
+                        {
+                            object objVal = DbOperator.GetFieldsValue(fi, ARow);
+                            if (objVal.GetType().ToString() == "System.Byte[]")
+                            {
+                                val = "?";
+                                ht.Add("@" + fas[0].FieldName, objVal);
+                            }
+                            else
+                                val = "'" + Convert.ToString(DbOperator.GetFieldsValue(fi, ARow)).Replace("'", "''") + "'";
+                        }
+                        if (!fas[0].IsAuto)
+                        {
+                            FieldName += fas[0].FieldName + ",";
+                            FieldValue += val + ",";
+                        }
+                        else
+                        {
+                            _AutoField = fi;
+                        }
+                        if (fas[0].IsPK && !fas[0].IsAuto)
+                            PkVal += fas[0].FieldName + "｜" + val + "＃";
+                    }
+                }
+            }
+            sql += "(" + FieldName.Substring(0, FieldName.Length - 1) + ")"
+                + "values(" + FieldValue.Substring(0, FieldValue.Length - 1) + ")";
+
+            OleDbCommand cmd = new OleDbCommand(sql, MyConn.Conn, MyConn.MyTrans);
+            if (ht.Count > 0)
+            {
+                foreach (DictionaryEntry d in ht)
+                {
+                    OleDbParameter oo = new OleDbParameter(d.Key.ToString(),OleDbType.VarBinary);
+                    oo.Value = d.Value;
+                    cmd.Parameters.Add(oo);
+                }
+            }
+            if (cmd.ExecuteNonQuery() == 0)
+            {
+                throw new Exception("新增失败");
+            }
+            else
+            {
+                if (_AutoField != null)
+                {
+                    try
+                    {
+                        SelectSql = "SELECT @@IDENTITY";
+                        object objID = MyConn.ExecuteScalar(SelectSql);
+                        if (objID != null)
+                            _AutoField.SetValue(ARow, long.Parse(objID.ToString()));
+                        FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
+                        if (fac[0].IsPK)
+                            PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";
+                    }
+                    catch
+                    {
+                    }
+                }
+                ARow.Keys = PkVal.Substring(0, PkVal.Length - 1);
+                DbOperator.ClearObjPool(ARow.GetType());
+                return ARow;
+            }
+        }
+        public TableRow CreateRow(TableRow ARow)
+        {
+            TableAttribute[] tas = (TableAttribute[])ARow.GetType().GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.TableAttribute"), false);
+            string sql = @"Insert into " + tas[0].TableName + " ";
+            string FieldName = string.Empty;
+            string FieldValue = string.Empty;
+            string PkVal = string.Empty;
+            FieldInfo[] fis = ARow.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
+            string SelectSql = string.Empty;
+            FieldInfo _AutoField = null;
+            foreach (FieldInfo fi in fis)
+            {
+                if (fi.Name.Trim().ToUpper() != "KEYS")
+                {
+                    FieldAttribute[] fas = (FieldAttribute[])fi.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
+                    if (fas != null)
+                    {
+                        string val = string.Empty;
+                        if (fas[0].FieldType == "N")
+                            val = DbOperator.GetFieldsValue(fi, ARow).ToString();
+                        else
+                            val = "'" + Convert.ToString(DbOperator.GetFieldsValue(fi, ARow)).Replace("'", "''") + "'";
+                        if (!fas[0].IsAuto)
+                        {
+                            FieldName += fas[0].FieldName + ",";
+                            FieldValue += val + ",";
+                        }
+                        else
+                        {
+                            _AutoField = fi;
+                        }
+                        if (fas[0].IsPK && !fas[0].IsAuto)
+                            PkVal += fas[0].FieldName + "｜" + val + "＃";
+                    }
+                }
+            }
+            sql += "(" + FieldName.Substring(0, FieldName.Length - 1) + ")"
+                + "values(" + FieldValue.Substring(0, FieldValue.Length - 1) + ")";
+
+            if (MyConn.ExecuteNoQuery(sql) < 0)
+            {
+                throw new Exception("新增失败");
+            }
+            else
+            {
+                if (_AutoField != null)
+                {
+                    try
+                    {
+                        SelectSql = "SELECT @@IDENTITY";
+                        object objID = MyConn.ExecuteScalar(SelectSql);
+                        if (objID != null)
+                            _AutoField.SetValue(ARow, long.Parse(objID.ToString()));
+                        FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
+                        if (fac[0].IsPK)
+                            PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";
+                    }
+                    catch
+                    {
+                    }
+                }
+                ARow.Keys = PkVal.Substring(0, PkVal.Length - 1);
+                DbOperator.ClearObjPool(ARow.GetType());
+                return ARow;
+            }
+        }
+    }
+}
