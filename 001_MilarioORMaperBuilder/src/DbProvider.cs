@@ -296,7 +296,10 @@ namespace Milario.ORMaperBuilder
             try
             {
                 tc.ExecuteNonQuery();
-                // The table is removed from the DataSet only after the DROP succeeds.
+                // The table is removed from the DataSet only after the DROP succeeds, with the
+                // relations and constraints that link it to its parents.
+                ds.Tables[ATableName].ParentRelations.Clear();
+                ds.Tables[ATableName].Constraints.Clear();
                 ds.Tables.Remove(ds.Tables[ATableName]);
             }
             finally
@@ -325,8 +328,8 @@ namespace Milario.ORMaperBuilder
                     // type takes a length and which CLR type the column should have. When
                     // TransType is null, as it is for the char and text families, the column falls
                     // back to String.
-                    FieldInfo[] FInfo = GetDataType();
-                    foreach (FieldInfo FType in FInfo)
+                    Milario.ORMaperBuilder.FieldInfo[] FInfo = GetDataType();
+                    foreach (Milario.ORMaperBuilder.FieldInfo FType in FInfo)
                     {
                         if (FType.DataType.Trim().ToUpper() == Col.ExtendedProperties["TypeName"].ToString().Trim().ToUpper())
                         {
@@ -360,7 +363,8 @@ namespace Milario.ORMaperBuilder
                                 // A new column is always added as nullable first. SQL Server
                                 // refuses to add a NOT NULL column without a default to a table
                                 // that already has rows.
-                                if (AllowLenChange) FCmd = FCmd + "(" + Col.ExtendedProperties["DataLength"].ToString() + ") null";
+                                if (AllowLenChange) FCmd = FCmd + "(" + Col.ExtendedProperties["DataLength"].ToString() + ")";
+                                FCmd = FCmd + " null";
                                 if (!Col.AllowDBNull)
                                 {
                                     // A "|" separates statements that run one after another. Here
@@ -369,7 +373,8 @@ namespace Milario.ORMaperBuilder
                                     FCmd += "|";
                                     string TCmd = FCmd;
                                     FCmd = TCmd + "alter table \"" + SafeName(ATable.TableName) + "\" alter column\"" + SafeName(Col.ColumnName) + "\" " + Col.ExtendedProperties["TypeName"].ToString();
-                                    if (AllowLenChange) FCmd = FCmd + "(" + Col.ExtendedProperties["DataLength"].ToString() + ") not null";
+                                    if (AllowLenChange) FCmd = FCmd + "(" + Col.ExtendedProperties["DataLength"].ToString() + ")";
+                                    FCmd = FCmd + " not null";
                                 }
                             }
                             else
@@ -457,16 +462,16 @@ namespace Milario.ORMaperBuilder
             public Type TransType;
         }
 
-        FieldInfo[] MyFieldInfo;
+        Milario.ORMaperBuilder.FieldInfo[] MyFieldInfo;
         /// <summary>
         /// The table is built once and cached. Callers get the same array instance each time, so
         /// writing to its elements changes later lookups.
         /// </summary>
-        public FieldInfo[] GetDataType()
+        public Milario.ORMaperBuilder.FieldInfo[] GetDataType()
         {
             if (MyFieldInfo == null)
             {
-                MyFieldInfo = new FieldInfo[24];
+                MyFieldInfo = new Milario.ORMaperBuilder.FieldInfo[24];
                 MyFieldInfo[0].DataType = "bigint";
                 MyFieldInfo[0].AllowAuto = true;
                 MyFieldInfo[0].AllowLenChange = false;
@@ -800,20 +805,17 @@ namespace Milario.ORMaperBuilder
                                 ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("SavedName", ColumnReader["COLUMN_NAME"].ToString());
                                 ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("SavedType", FieldType);
                                 ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("SavedLen", ColumnReader["LENGTH"].ToString().Trim());
-                                ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("SavedIsNull", ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].AllowDBNull);
-                                ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("SaveAuto", ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].AutoIncrement);
 
                                 ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("DataLength", ColumnReader["LENGTH"].ToString().Trim());
                                 ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("TypeName", FieldType);
-                                // AllowDBNull is set after SavedIsNull was recorded from the Fill
-                                // result, so SavedIsNull may differ from the nullability
-                                // sp_columns reports.
                                 ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].AllowDBNull = ColumnReader["IS_NULLABLE"].ToString().Trim().ToUpper() == "YES" ? true : false;
 
                                 if (ColumnReader["TYPE_NAME"].ToString().Trim().IndexOf("identity") >= 0)
                                 {
                                     ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].AutoIncrement = true;
                                 }
+                                ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("SavedIsNull", ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].AllowDBNull);
+                                ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].ExtendedProperties.Add("SaveAuto", ds.Tables[TableName].Columns[ColumnReader["COLUMN_NAME"].ToString()].AutoIncrement);
                             }
                         }
                         finally
@@ -1287,11 +1289,9 @@ namespace Milario.ORMaperBuilder
                 }
                 AWriter.WriteLine("\t\tpublic " + ChildTableName + "[] Get" + ChildTableName + "List()");
                 AWriter.WriteLine("\t\t{");
-                // The declaration of tmp is written inside the loop, so a composite key produces
-                // repeated declarations of tmp in the generated method.
+                AWriter.WriteLine("\t\t\ttb" + ChildTableName + " tmp = new tb" + ChildTableName + "();");
                 for (int i = 0, j = ChildRule.ParentColumns.Length; i < j; i++)
                 {
-                    AWriter.WriteLine("\t\t\ttb" + ChildTableName + " tmp = new tb" + ChildTableName + "();");
                     AWriter.WriteLine("\t\t\ttmp." + ChildRule.ChildColumns[i].ColumnName + " = this.Fields." + ChildRule.ParentColumns[i].ColumnName + ";");
                 }
                 AWriter.WriteLine("\t\t\tTableRow[] rows = DbOperator.GetRows(tmp);");
@@ -1317,7 +1317,8 @@ namespace Milario.ORMaperBuilder
             AWriter.WriteLine("\t\t/// <remarks>Sample Author</remarks>");
             AWriter.WriteLine("\t\tpublic static " + AClassName + " Get" + AClassName + "(tb" + AClassName + " AObj)");
             AWriter.WriteLine("\t\t{");
-            AWriter.WriteLine("\t\t\treturn (" + AClassName + ")RowOperator.NewRow(AObj);");
+            AWriter.WriteLine("\t\t\tRowOperator.NewRow(AObj);");
+            AWriter.WriteLine("\t\t\treturn new " + AClassName + "(AObj);");
             AWriter.WriteLine("\t\t}");
 
             AWriter.WriteLine("\t\t/// <summary>");
@@ -1326,12 +1327,12 @@ namespace Milario.ORMaperBuilder
             AWriter.WriteLine("\t\t/// <remarks>Sample Author</remarks>");
             AWriter.WriteLine("\t\tpublic static " + AClassName + "[] Get" + AClassName + "List(tb" + AClassName + " AObj)");
             AWriter.WriteLine("\t\t{");
-            AWriter.WriteLine("\t\t\tRowOperator[] ops = GetRows(AObj);");
-            AWriter.WriteLine("\t\t\tif(ops==null) return null;");
-            AWriter.WriteLine("\t\t\t" + AClassName + "[] objs = new " + AClassName + "[ops.Length];");
+            AWriter.WriteLine("\t\t\tTableRow[] rows = DbOperator.GetRows(AObj);");
+            AWriter.WriteLine("\t\t\tif(rows==null) return null;");
+            AWriter.WriteLine("\t\t\t" + AClassName + "[] objs = new " + AClassName + "[rows.Length];");
             AWriter.WriteLine("\t\t\tfor(int i=0; i<objs.Length; i++)");
             AWriter.WriteLine("\t\t\t{");
-            AWriter.WriteLine("\t\t\t\tobjs[i]=(" + AClassName + ")ops[i];");
+            AWriter.WriteLine("\t\t\t\tobjs[i]=new " + AClassName + "((tb" + AClassName + ")rows[i]);");
             AWriter.WriteLine("\t\t\t}");
             AWriter.WriteLine("\t\t\treturn objs;");
             AWriter.WriteLine("\t\t}");
