@@ -22,7 +22,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             FieldInfo[] fis = ARow.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
             string SelectSql = string.Empty;
             FieldInfo _AutoField = null;
-            Hashtable ht = new Hashtable();
+            System.Collections.Specialized.OrderedDictionary ht = new System.Collections.Specialized.OrderedDictionary();
             foreach (FieldInfo fi in fis)
             {
                 if (fi.Name.Trim().ToUpper() != "KEYS")
@@ -84,7 +84,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                         SelectSql = "SELECT @@IDENTITY";
                         object objID = MyConn.ExecuteScalar(SelectSql);
                         if (objID != null)
-                            _AutoField.SetValue(ARow, long.Parse(objID.ToString()));
+                            _AutoField.SetValue(ARow, Convert.ChangeType(objID, _AutoField.FieldType));
                         FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
                         if (fac[0].IsPK)
                             PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";
@@ -150,7 +150,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                         SelectSql = "SELECT @@IDENTITY";
                         object objID = MyConn.ExecuteScalar(SelectSql);
                         if (objID != null)
-                            _AutoField.SetValue(ARow, long.Parse(objID.ToString()));
+                            _AutoField.SetValue(ARow, Convert.ChangeType(objID, _AutoField.FieldType));
                         FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
                         if (fac[0].IsPK)
                             PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";

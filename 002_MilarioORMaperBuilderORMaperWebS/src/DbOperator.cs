@@ -130,7 +130,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 							}
 							else
 							{
-								whereKey = "'" + DbOperator.GetFieldsValue (RowField , row ) + "'" ;
+								whereKey = "'" + DbOperator.GetFieldsValue (RowField , row ).ToString().Replace("'", "''") + "'" ;
 							}
 					
 							keys = keys + Attributes[0].FieldName + "｜" + whereKey+ "＃";
@@ -841,10 +841,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 				case "System.DateTime":
 					DateTime tmpDate = (DateTime)retVal;
 					string ts = tmpDate.ToShortDateString() + " " + tmpDate.ToShortTimeString() ;
-					// Recognises an unset DateTime only when the short date and time formats of
-					// the current culture print it exactly this way; other cultures let it through
-					// as a date.
-					if(ts.Trim() == "0001-1-1 0:00")
+					if(tmpDate == DateTime.MinValue)
 						return "" ;
 					else
 					{
