@@ -133,6 +133,10 @@ namespace Milario.ORMaperBuilder.Tests
             Assert.Equal(Day, rows[0].Added);
             Assert.Equal("Id｜" + pen.Id, rows[0].Keys);
             Assert.Null(DbOperator.GetTableRows(typeof(tbRtItem), "select * from RtItem where 1=2"));
+            var reader = DbOperator.GetTableRows("select Name from RtItem order by Id");
+            Assert.True(reader.Read());
+            Assert.Equal("Pen", reader["Name"]);
+            reader.Close();
 
             Assert.Equal("Pen", ById(pen.Id).Name);
             Assert.Null(ById(pen.Id + 100));
@@ -148,19 +152,6 @@ namespace Milario.ORMaperBuilder.Tests
             Assert.Equal("Ink", ((tbRtItem)DbOperator.GetAllRows(typeof(tbRtItem), false, "[Name] asc, Id desc")[0]).Name);
             Assert.Throws<ArgumentException>(() => DbOperator.GetAllRows(typeof(tbRtItem), false, "Qty; drop table RtItem"));
             Assert.Throws<ArgumentException>(() => DbOperator.GetAllRows(typeof(tbRtItem), false, "Missing"));
-        }
-
-        [Fact]
-        public void ReaderVariantReturnsTheOpenReader()
-        {
-            Item("Pen", 3);
-            DbConnectPool.Connection conn = DbConnectPool.Instance.GetConnection();
-            Selector selector = new Selector(conn);
-            var reader = selector.GetTableRows("select Name from RtItem");
-            Assert.True(reader.Read());
-            Assert.Equal("Pen", reader["Name"]);
-            reader.Close();
-            conn.Close();
         }
 
         [Fact]
