@@ -176,13 +176,13 @@ namespace System.Data.OleDb
             return cmd;
         }
 
-        public int ExecuteNonQuery()
+        private T Run<T>(Func<MySqlCommand, T> AWork)
         {
             try
             {
                 using (MySqlCommand cmd = ToMySql())
                 {
-                    return cmd.ExecuteNonQuery();
+                    return AWork(cmd);
                 }
             }
             catch (MySqlException e)
@@ -191,19 +191,14 @@ namespace System.Data.OleDb
             }
         }
 
+        public int ExecuteNonQuery()
+        {
+            return Run(cmd => cmd.ExecuteNonQuery());
+        }
+
         public object ExecuteScalar()
         {
-            try
-            {
-                using (MySqlCommand cmd = ToMySql())
-                {
-                    return cmd.ExecuteScalar();
-                }
-            }
-            catch (MySqlException e)
-            {
-                throw new OleDbException(e.Message, e);
-            }
+            return Run(cmd => cmd.ExecuteScalar());
         }
 
         public OleDbDataReader ExecuteReader()

@@ -28,6 +28,18 @@ namespace Milario.ORMaperBuilder.Tests
             return ACol;
         }
 
+        // Makes the tables, loads them and points the export at a new folder, which it returns.
+        private static string ExportSetup(string ANameSpace, params string[] ASql)
+        {
+            TestDb.Sql(ASql);
+            DbProvider db = TestDb.Provider();
+            db.GetDbStruct();
+            string dir = TempDir();
+            db.OutPutPath = dir;
+            db.DefaultNameSpace = ANameSpace;
+            return dir;
+        }
+
         private static DataColumn Col(string ATable, string AColumn)
         {
             return DbProvider.Instance.GetTable(ATable).Columns[AColumn];
@@ -216,15 +228,11 @@ namespace Milario.ORMaperBuilder.Tests
         [Fact]
         public void ExportWritesEntityClassesWithItsLog()
         {
-            TestDb.Sql("drop table if exists ExChild", "drop table if exists ExParent",
+            string dir = ExportSetup("Ex.Data", "drop table if exists ExChild", "drop table if exists ExParent",
                 "create table ExParent (Id int not null PRIMARY KEY)",
                 "create table ExChild (Id int not null PRIMARY KEY, ParentId int not null)",
                 "alter table \"ExChild\" add constraint \"FK_ExChild_ExParent\" FOREIGN KEY ([ParentId]) REFERENCES \"ExParent\"([Id])");
-            DbProvider db = TestDb.Provider();
-            db.GetDbStruct();
-            string dir = TempDir();
-            db.OutPutPath = dir;
-            db.DefaultNameSpace = "Ex.Data";
+            DbProvider db = DbProvider.Instance;
 
             System.Windows.Forms.RichTextBox log = new System.Windows.Forms.RichTextBox();
             db.ExportSourceFile(log);
@@ -268,16 +276,11 @@ namespace Ws.Data
         [Fact]
         public void WebServiceClassesCompileAgainstTheRuntimeAndWork()
         {
-            TestDb.Sql("drop table if exists WsChild", "drop table if exists WsParent",
+            string dir = ExportSetup("Ws.Data", "drop table if exists WsChild", "drop table if exists WsParent",
                 "create table WsParent (Code varchar(20) not null, No int not null, Name varchar(40) null, PRIMARY KEY (Code, No))",
                 "create table WsChild (Id int not null IDENTITY (1,1) PRIMARY KEY, PCode varchar(20) not null, PNo int not null, Qty int not null)",
                 "alter table \"WsChild\" add constraint \"FK_WsChild_WsParent\" FOREIGN KEY ([PCode],[PNo]) REFERENCES \"WsParent\"([Code],[No])");
-            DbProvider db = TestDb.Provider();
-            db.GetDbStruct();
-            string dir = TempDir();
-            db.OutPutPath = dir;
-            db.DefaultNameSpace = "Ws.Data";
-            db.ExportWebServiceTables();
+            DbProvider.Instance.ExportWebServiceTables();
 
             string[] sources = new[] { "tbWsParent", "WsParent", "tbWsChild", "WsChild" }
                 .Select(n => File.ReadAllText(Path.Combine(dir, n + ".cs"))).Concat(new[] { Driver }).ToArray();
