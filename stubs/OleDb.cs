@@ -3,6 +3,7 @@
 // Only the members that the project calls are here. Compiled from source into each assembly, so
 // that these types win over the ones System.Data.dll declares (warning CS0436).
 using System.Collections;
+using System.Collections.Generic;
 using System.Data.Common;
 using MySqlConnector;
 
@@ -166,7 +167,7 @@ namespace System.Data.OleDb
 
         internal MySqlCommand ToMySql()
         {
-            MySqlCommand cmd = new MySqlCommand(SqlServerSyntax.Translate(CommandText), _Connection.Inner, _Transaction == null ? null : _Transaction.Inner);
+            MySqlCommand cmd = new MySqlCommand(SqlServerSyntax.Translate(CommandText, DateColumns), _Connection.Inner, _Transaction == null ? null : _Transaction.Inner);
             foreach (OleDbParameter param in _Parameters.Items)
             {
                 MySqlParameter inner = new MySqlParameter();
@@ -174,6 +175,21 @@ namespace System.Data.OleDb
                 cmd.Parameters.Add(inner);
             }
             return cmd;
+        }
+
+        private ICollection<string> DateColumns(string ATable)
+        {
+            HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (MySqlCommand cmd = new MySqlCommand("SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @table AND DATA_TYPE IN ('date', 'datetime')", _Connection.Inner, _Transaction == null ? null : _Transaction.Inner))
+            {
+                cmd.Parameters.AddWithValue("@table", ATable);
+                using (MySqlDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                        names.Add(reader.GetString(0));
+                }
+            }
+            return names;
         }
 
         private T Run<T>(Func<MySqlCommand, T> AWork)

@@ -12,6 +12,8 @@ namespace System.Data.OleDb
         private static readonly Regex Quoted = new Regex("\"(?:[^\"]|\"\")*\"|\\[(?:[^\\]]|\\]\\])*\\]|'(?:[^']|'')*'");
         private static readonly Regex Mark = new Regex("\u0001(\\d+)\u0002");
         private static readonly Regex Exec = new Regex(@"^\s*exec(?:ute)?\s+(\w+)\s*(.*?)\s*$", Options);
+        private static readonly Regex Insert = new Regex(@"^\s*insert\s+into\s+(\S+?)\s*\(([^)]*)\)\s*values\s*\((.*)\)\s*$", Options);
+        private static readonly Regex Update = new Regex(@"^\s*update\s+(\S+)\s+set\s+(.*?)(\s+where\s.*)?$", Options);
         private static readonly Regex Types = new Regex(@"\b(bit|tinyint|float|real|money|smallmoney|smalldatetime|image|ntext|uniqueidentifier)\b|\bvarbinary\b(?!\s*\()", Options);
         private static readonly Dictionary<string, string> TypeMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -20,7 +22,10 @@ namespace System.Data.OleDb
             { "image", "longblob" }, { "ntext", "longtext" }, { "uniqueidentifier", "char(36)" }, { "varbinary", "varbinary(1)" }
         };
 
-        public static string Translate(string ASql)
+        /// <summary>
+        /// ADateColumns gives the date and datetime columns of the table that an insert or update writes.
+        /// </summary>
+        public static string Translate(string ASql, Func<string, ICollection<string>> ADateColumns)
         {
             // Each quoted part is masked as \u0001n\u0002 while the rules run.
             List<string> parts = new List<string>();
@@ -43,6 +48,37 @@ namespace System.Data.OleDb
                     return "alter table " + Name(args[0].Substring(0, dot)) + " rename column " + Name(args[0].Substring(dot + 1)) + " to " + Name(args[1]);
                 }
                 return "rename table " + Name(args[0]) + " to " + Name(args[1]);
+            }
+
+            // SQL Server stores '' given for a date column as 1900-01-01; strict MariaDB refuses it.
+            Match insert = Insert.Match(sql);
+            Match update = Update.Match(sql);
+            List<string[]> sets = new List<string[]>();
+            if (insert.Success)
+            {
+                string[] names = insert.Groups[2].Value.Split(',');
+                string[] values = insert.Groups[3].Value.Split(',');
+                for (int i = 0; i < names.Length && i < values.Length; i++)
+                    sets.Add(new string[] { names[i], values[i] });
+            }
+            else if (update.Success)
+            {
+                foreach (string item in update.Groups[2].Value.Split(','))
+                {
+                    string[] pair = item.Split(new char[] { '=' }, 2);
+                    if (pair.Length == 2) sets.Add(pair);
+                }
+            }
+            ICollection<string> dates = null;
+            foreach (string[] set in sets)
+            {
+                Match empty = Mark.Match(set[1]);
+                if (empty.Success && empty.Value == set[1].Trim() && parts[int.Parse(empty.Groups[1].Value)] == "''")
+                {
+                    dates = dates ?? ADateColumns(part((insert.Success ? insert : update).Groups[1].Value));
+                    if (dates.Contains(part(set[0])))
+                        parts[int.Parse(empty.Groups[1].Value)] = "'1900-01-01 00:00:00'";
+                }
             }
 
             sql = Regex.Replace(sql, @"^\s*delete\s+(?!from\b)", "delete from ", Options);

@@ -9,5 +9,5 @@ if ! mariadb-admin ping >/dev/null 2>&1; then
     (mariadbd-safe --user=mysql >/dev/null 2>&1 &)
     for i in $(seq 60); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
 fi
-mariadb -e "CREATE DATABASE IF NOT EXISTS ORMaper; CREATE USER IF NOT EXISTS 'orm'@'%' IDENTIFIED BY 'orm'; CREATE USER IF NOT EXISTS 'orm'@'localhost' IDENTIFIED BY 'orm'; GRANT ALL ON ORMaper.* TO 'orm'@'%'; GRANT ALL ON ORMaper.* TO 'orm'@'localhost';"
+mariadb -e "CREATE DATABASE IF NOT EXISTS ORMaper CHARACTER SET utf8mb4; CREATE USER IF NOT EXISTS 'orm'@'%' IDENTIFIED BY 'orm'; CREATE USER IF NOT EXISTS 'orm'@'localhost' IDENTIFIED BY 'orm'; GRANT ALL ON ORMaper.* TO 'orm'@'%'; GRANT ALL ON ORMaper.* TO 'orm'@'localhost';"
 mariadb ORMaper < sqlserver.sql

@@ -9,7 +9,8 @@ CREATE OR REPLACE PROCEDURE sp_pkeys(IN ATable VARCHAR(128))
     WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = ATable AND CONSTRAINT_NAME = 'PRIMARY'
     ORDER BY ORDINAL_POSITION;
 
--- TYPE_NAME gives back SQL Server's name for each type that the OleDb stand-in translates.
+-- TYPE_NAME gives back SQL Server's name for each type that the OleDb stand-in translates, and for
+-- nchar and nvarchar, which MariaDB keeps as char and varchar in utf8mb3.
 CREATE OR REPLACE PROCEDURE sp_columns(IN ATable VARCHAR(128))
     SELECT COLUMN_NAME,
         CONCAT(CASE
@@ -20,6 +21,7 @@ CREATE OR REPLACE PROCEDURE sp_columns(IN ATable VARCHAR(128))
             WHEN COLUMN_TYPE = 'decimal(10,4)' THEN 'smallmoney'
             WHEN DATA_TYPE = 'longblob' THEN 'image'
             WHEN DATA_TYPE = 'longtext' THEN 'ntext'
+            WHEN CHARACTER_SET_NAME = 'utf8mb3' AND DATA_TYPE IN ('char', 'varchar') THEN CONCAT('n', DATA_TYPE)
             WHEN COLUMN_TYPE = 'char(36)' THEN 'uniqueidentifier'
             ELSE DATA_TYPE END,
             IF(EXTRA LIKE '%auto_increment%', ' identity', '')) AS TYPE_NAME,

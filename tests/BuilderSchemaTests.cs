@@ -9,7 +9,7 @@ namespace Milario.ORMaperBuilder.Tests
         public void LoadReadsColumnsKeysAndRelations()
         {
             TestDb.Sql("drop table if exists LdChild", "drop table if exists LdParent",
-                "create table LdParent (Id int not null IDENTITY (1,1), Code varchar(20) not null, Flag bit null)",
+                "create table LdParent (Id int not null IDENTITY (1,1), Code varchar(20) not null, Title nvarchar(30) null, Flag bit null)",
                 "alter table \"LdParent\" add constraint \"PK_LdParent\" PRIMARY KEY CLUSTERED ([Id]) on [PRIMARY]",
                 "create table LdChild (Id int not null, ParentId int null)",
                 "alter table \"LdChild\" with nocheck add constraint \"FK_LdChild_LdParent\" FOREIGN KEY ([ParentId]) REFERENCES \"LdParent\"([Id])");
@@ -22,6 +22,7 @@ namespace Milario.ORMaperBuilder.Tests
             Assert.Equal("varchar", parent.Columns["Code"].ExtendedProperties["TypeName"]);
             Assert.Equal("20", parent.Columns["Code"].ExtendedProperties["DataLength"]);
             Assert.False(parent.Columns["Code"].AllowDBNull);
+            Assert.Equal("nvarchar", parent.Columns["Title"].ExtendedProperties["TypeName"]);
             Assert.Equal("bit", parent.Columns["Flag"].ExtendedProperties["TypeName"]);
             Assert.Equal(typeof(bool), parent.Columns["Flag"].DataType);
             Assert.True(parent.Columns["Flag"].AllowDBNull);

@@ -176,11 +176,12 @@ namespace Milario.ORMaperBuilder.Tests
         public void CreateRowSetsTheIntIdentityAndKeys()
         {
             tbRtItem first = Item("O'Neil", 1);
-            tbRtItem second = Item("Pen", 2);
+            tbRtItem second = (tbRtItem)DbOperator.CreateRow(new tbRtItem { Name = "Pen", Qty = 2 });
             Assert.True(first.Id > 0);
             Assert.Equal(first.Id + 1, second.Id);
             Assert.Equal("Id｜" + second.Id, second.Keys);
             Assert.Equal("O'Neil", ById(first.Id).Name);
+            Assert.Equal(new DateTime(1900, 1, 1), ById(second.Id).Added);
 
             Assert.Equal("Code｜'x''y'", Code("x'y", 1).Keys);
             Assert.ThrowsAny<Exception>(() => Code("x'y", 1));
