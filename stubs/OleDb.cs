@@ -280,6 +280,11 @@ namespace System.Data.OleDb
             return Inner.GetString(AIndex);
         }
 
+        public bool IsClosed
+        {
+            get { return Inner.IsClosed; }
+        }
+
         public void Close()
         {
             Inner.Close();

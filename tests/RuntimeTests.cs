@@ -25,6 +25,15 @@ namespace Milario.ORMaperBuilder.Tests
         public String Code;
         [Field("Qty", "N", -1, false, false)]
         public Int32 Qty;
+        // A field without a FieldAttribute, which every call passes over.
+        public String Memo;
+    }
+
+    [TableAttribute("RtNote", false)]
+    public class tbRtNote : TableRow
+    {
+        [Field("Text", "S", -1, false, false)]
+        public String Text;
     }
 
     [TableAttribute("RtImage", false)]
@@ -76,7 +85,8 @@ namespace Milario.ORMaperBuilder.Tests
 
         public RuntimeTests()
         {
-            TestDb.Sql("drop table if exists RtItem", "drop table if exists RtCode", "drop table if exists RtImage",
+            TestDb.Sql("drop table if exists RtItem", "drop table if exists RtCode", "drop table if exists RtImage", "drop table if exists RtNote",
+                "create table RtNote (Text varchar(20) not null)",
                 "create table RtItem (Id int not null IDENTITY (1,1) PRIMARY KEY, Name varchar(40) not null, Qty int not null, Added datetime not null)",
                 "create table RtCode (Code varchar(20) not null PRIMARY KEY, Qty int not null)",
                 "create table RtImage (Id int not null IDENTITY (1,1) PRIMARY KEY, Title varchar(20) not null, Photo image null, Thumb image null)");
@@ -120,6 +130,24 @@ namespace Milario.ORMaperBuilder.Tests
             DbConnectPool.Connection again = DbConnectPool.Instance.GetConnection();
             Assert.Equal(links, DbConnectPool.Instance.GetPoolLinks());
             again.Close();
+
+            // A failed call gives its connection back.
+            Assert.ThrowsAny<Exception>(() => DbOperator.GetTableRows(typeof(tbRtCode), "select * from Missing"));
+            Assert.Throws<Exception>(() => DbOperator.Update(new tbRtCode { Code = "none", Keys = "Code｜'none'" }));
+            Assert.DoesNotContain(DbConnectPool.Instance.GetLinkStatus(), s => s.Contains("使用中"));
+        }
+
+        [Fact]
+        public void ATransactionHeldPastThirtySecondsStillCommits()
+        {
+            using (DbOperator op = new DbOperator())
+            {
+                op.BeginTrans();
+                op.Creator.CreateRow(new tbRtCode { Code = "slow", Qty = 1 });
+                System.Threading.Thread.Sleep(32000);
+                op.Commit();
+            }
+            Assert.Single(DbOperator.GetAllRows(typeof(tbRtCode), true));
         }
 
         [Fact]
@@ -136,9 +164,10 @@ namespace Milario.ORMaperBuilder.Tests
             var reader = DbOperator.GetTableRows("select Name from RtItem order by Id");
             Assert.True(reader.Read());
             Assert.Equal("Pen", reader["Name"]);
-            reader.Close();
 
+            // The reader's connection is not handed out while the reader is open.
             Assert.Equal("Pen", ById(pen.Id).Name);
+            reader.Close();
             Assert.Null(ById(pen.Id + 100));
 
             // Query by example skips "" and 0, and an unset date.
@@ -170,6 +199,10 @@ namespace Milario.ORMaperBuilder.Tests
 
             Code("c", 3);
             Assert.Equal(3, DbOperator.GetAllRows(typeof(tbRtCode), false).Length);
+            DbOperator.UpdateImage(new tbRtCode { Code = "c", Qty = 4, Keys = "Code｜'c'" });
+            Assert.Equal(4, ((tbRtCode)DbOperator.GetSingleRow(new tbRtCode { Code = "c" })).Qty);
+
+            System.Threading.Tasks.Parallel.For(0, 100, i => DbOperator.GetAllRows(typeof(tbRtCode), true));
         }
 
         [Fact]
@@ -185,6 +218,13 @@ namespace Milario.ORMaperBuilder.Tests
 
             Assert.Equal("Code｜'x''y'", Code("x'y", 1).Keys);
             Assert.ThrowsAny<Exception>(() => Code("x'y", 1));
+
+            // A table without a primary key: no Keys.
+            Assert.Equal("", DbOperator.CreateRow(new tbRtNote { Text = "a" }).Keys);
+            Assert.Equal("", DbOperator.CreateImageRow(new tbRtNote { Text = "b" }).Keys);
+            TableRow[] notes = DbOperator.GetTableRows(typeof(tbRtNote), "select * from RtNote order by Text");
+            Assert.Equal(new[] { "a", "b" }, notes.Cast<tbRtNote>().Select(r => r.Text));
+            Assert.Equal("", notes[0].Keys);
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 if (fi.Name.Trim().ToUpper() != "KEYS")
                 {
                     FieldAttribute[] fas = (FieldAttribute[])fi.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
-                    if (fas != null)
+                    if (fas != null && fas.Length > 0)
                     {
                         string val = string.Empty;
                         if (fas[0].FieldType == "N")
@@ -89,11 +89,12 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                         if (fac[0].IsPK)
                             PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        throw new Exception("新增失败:" + e.Message);
                     }
                 }
-                ARow.Keys = PkVal.Substring(0, PkVal.Length - 1);
+                ARow.Keys = PkVal.Length > 0 ? PkVal.Substring(0, PkVal.Length - 1) : PkVal;
                 DbOperator.ClearObjPool(ARow.GetType());
                 return ARow;
             }
@@ -113,7 +114,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 if (fi.Name.Trim().ToUpper() != "KEYS")
                 {
                     FieldAttribute[] fas = (FieldAttribute[])fi.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
-                    if (fas != null)
+                    if (fas != null && fas.Length > 0)
                     {
                         string val = string.Empty;
                         if (fas[0].FieldType == "N")
@@ -155,11 +156,12 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                         if (fac[0].IsPK)
                             PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        throw new Exception("新增失败:" + e.Message);
                     }
                 }
-                ARow.Keys = PkVal.Substring(0, PkVal.Length - 1);
+                ARow.Keys = PkVal.Length > 0 ? PkVal.Substring(0, PkVal.Length - 1) : PkVal;
                 DbOperator.ClearObjPool(ARow.GetType());
                 return ARow;
             }

@@ -13,6 +13,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 	{
 		public static string ConnectString = "Provider=SQLOLEDB.1;Initial Catalog=SampleDb;Data Source=dbserver.example;User ID=sa;Password=<password>";
 		private static DbConnectPool _Instance = null;
+		private static object InstanceSync = new object();
 		private static int _LinkNum = 0;
 
 		private ArrayList Links = new ArrayList();
@@ -20,18 +21,20 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 
 		internal DbConnectPool()
 		{
-			_LinkNum = 10;
+			if(_LinkNum == 0)
+				_LinkNum = 10;
 		}
 
 		public static DbConnectPool Instance
 		{
 			get
 			{
-				// The lazy creation is not locked, so two threads starting at once can each build
-				// a pool.
-				if(_Instance == null)
+				lock(InstanceSync)
 				{
-					_Instance = new DbConnectPool();
+					if(_Instance == null)
+					{
+						_Instance = new DbConnectPool();
+					}
 				}
 				return _Instance;
 			}
@@ -122,6 +125,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			private int _LinkTime;
 			internal OleDbTransaction MyTrans;
 			private OleDbConnection MyConn = new OleDbConnection();
+			private OleDbDataReader MyReader;
 			private string _Guid = string.Empty;
 			private System.Timers.Timer Timer = new System.Timers.Timer(1000);
 
@@ -150,11 +154,14 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 				}
 			}
 
+			/// <summary>
+			/// A connection whose last reader is still open counts as used, even after Close.
+			/// </summary>
 			internal bool IsUsed
 			{
 				get
 				{
-					return _IsUsed;
+					return _IsUsed || (MyReader != null && !MyReader.IsClosed);
 				}
 			}
 
@@ -210,12 +217,12 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			}
 
 			/// <summary>
-			/// Ticks once a second; a connection held for about 30 seconds is closed and marked
-			/// free, even when a caller is still using it.
+			/// Ticks once a second; a connection held for about 30 seconds since its last command,
+			/// with no open transaction or reader, is closed and marked free.
 			/// </summary>
 			private void AddLinkTime(object sender, System.Timers.ElapsedEventArgs e)
 			{
-				if(_LinkTime == 30 && IsUsed)
+				if(_LinkTime == 30 && _IsUsed && MyTrans == null && (MyReader == null || MyReader.IsClosed))
 				{
 					Close();
 					_IsUsed = false;
@@ -248,6 +255,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			public int ExecuteNoQuery(string ASql)
 			{
 				OleDbCommand cmd = new OleDbCommand(ASql, MyConn, MyTrans);
+				_LinkTime = 0;
 				try
 				{
 					return cmd.ExecuteNonQuery();
@@ -265,6 +273,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			public object ExecuteScalar(string ASql)
 			{
 				OleDbCommand cmd = new OleDbCommand(ASql, MyConn, MyTrans);
+				_LinkTime = 0;
 				try
 				{
 					return cmd.ExecuteScalar();
@@ -284,7 +293,9 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 				try
 				{
 					OleDbCommand cmd = new OleDbCommand(ASql, MyConn, MyTrans);
-					return cmd.ExecuteReader();
+					_LinkTime = 0;
+					MyReader = cmd.ExecuteReader();
+					return MyReader;
 				}
 				catch(Exception e)
 				{

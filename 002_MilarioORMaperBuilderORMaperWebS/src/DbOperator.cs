@@ -117,9 +117,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 					if(RowField.Name.Trim().ToUpper() !="KEYS")
 					{
 						FieldAttribute[] Attributes = (FieldAttribute[])RowField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute") , false);
-						// This indexes Attributes[0] without a length check, so every public field
-						// other than Keys must carry a FieldAttribute or this throws.
-						if(Attributes!=null && Attributes[0].IsPK )
+						if(Attributes!=null && Attributes.Length >0 && Attributes[0].IsPK )
 						{
 							
 							string whereKey = string.Empty;
@@ -138,8 +136,8 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 					}
 				}
 
-				// With no primary key field, keys is empty and Substring(0,-1) throws.
-				row.Keys = keys.Substring(0,keys.Length-1);
+				// With no primary key field, keys stays empty.
+				row.Keys = keys.Length > 0 ? keys.Substring(0,keys.Length-1) : keys;
 				
 			}
 			return  newRows;
@@ -286,7 +284,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 		/// <summary>
 		/// Per-table cache of full row arrays, keyed by table name and shared by every caller.
 		/// </summary>
-		internal static Hashtable ObjPools = new Hashtable();
+		internal static Hashtable ObjPools = Hashtable.Synchronized(new Hashtable());
 
 		public DbOperator()
 		{
@@ -383,10 +381,16 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 		public static TableRow[] GetTableRows(Type ATableType , string  ASQL)
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Selector Selector = new Selector(MyConn);
-			TableRow[] Rows = Selector.GetTableRows(ATableType , ASQL);
-			MyConn.Close();
-			return Rows;
+			try
+			{
+				Selector Selector = new Selector(MyConn);
+				TableRow[] Rows = Selector.GetTableRows(ATableType , ASQL);
+				return Rows;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 
@@ -411,9 +415,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 
 				if(Tables[0].ObjectPool)
 				{
-					// Add throws if another thread cached the same table in between, because the
-					// Contains check and the Add are not under a lock.
-					ObjPools.Add(Tables[0].TableName , Rows);
+					ObjPools[Tables[0].TableName] = Rows;
 				}
 				return Rows;
 				
@@ -449,7 +451,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 
 				if(Tables[0].ObjectPool)
 				{
-					ObjPools.Add(Tables[0].TableName , Rows);
+					ObjPools[Tables[0].TableName] = Rows;
 				}
 				return Rows;
 			}
@@ -556,17 +558,22 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 		}
 
 		/// <summary>
-		/// The connection goes back to the pool while the reader is still open on it, so another
-		/// caller can be handed that same connection.
+		/// The connection goes back to the pool, but is not handed out again until the caller
+		/// closes the reader.
 		/// </summary>
 		public static OleDbDataReader GetTableRows(string  ASQL)
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Selector Selector = new Selector(MyConn);
-			OleDbDataReader Reader = Selector.GetTableRows( ASQL);
-
-			MyConn.Close();
-			return Reader;
+			try
+			{
+				Selector Selector = new Selector(MyConn);
+				OleDbDataReader Reader = Selector.GetTableRows( ASQL);
+				return Reader;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 		/// <summary>
@@ -674,37 +681,61 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 		public static TableRow Update(TableRow ARow) 
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Updator Updator = new Updator(MyConn);
-			TableRow Row = Updator.Update(ARow);
-			MyConn.Close();
-			return Row;
+			try
+			{
+				Updator Updator = new Updator(MyConn);
+				TableRow Row = Updator.Update(ARow);
+				return Row;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 		public static TableRow UpdateImage(TableRow ARow) 
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Updator Updator = new Updator(MyConn);
-			TableRow Row = Updator.UpdateImage(ARow);
-			MyConn.Close();
-			return Row;
+			try
+			{
+				Updator Updator = new Updator(MyConn);
+				TableRow Row = Updator.UpdateImage(ARow);
+				return Row;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 		
 
 		public static TableRow [] Update(TableRow [] ARows)
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Updator Updator = new Updator(MyConn);
-			TableRow [] Rows = Updator.Update(ARows) ;
-			MyConn.Close();
-			return Rows;
+			try
+			{
+				Updator Updator = new Updator(MyConn);
+				TableRow [] Rows = Updator.Update(ARows) ;
+				return Rows;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 		public static void Update(string ASQL)
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Updator Updator = new Updator(MyConn);
-			Updator.Update(ASQL);
-			MyConn.Close();
+			try
+			{
+				Updator Updator = new Updator(MyConn);
+				Updator.Update(ASQL);
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 		/// <summary>
@@ -758,25 +789,43 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 		public static void Delete(TableRow ARow)
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Deletor Deletor = new Deletor(MyConn);
-			Deletor.Delete(ARow) ;
-			MyConn.Close();
+			try
+			{
+				Deletor Deletor = new Deletor(MyConn);
+				Deletor.Delete(ARow) ;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 		public static void DeleteRows(TableRow ARow)
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Deletor Deletor = new Deletor(MyConn);
-			Deletor.DeleteRows(ARow) ;
-			MyConn.Close();
+			try
+			{
+				Deletor Deletor = new Deletor(MyConn);
+				Deletor.DeleteRows(ARow) ;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 		public static void Delete(string ASQL)
 		{
 			DbConnectPool.Connection MyConn = DbConnectPool.Instance.GetConnection();
-			Deletor Deletor = new Deletor(MyConn);
-			Deletor.Delete(ASQL) ;
-			MyConn.Close();
+			try
+			{
+				Deletor Deletor = new Deletor(MyConn);
+				Deletor.Delete(ASQL) ;
+			}
+			finally
+			{
+				MyConn.Close();
+			}
 		}
 
 		/// <summary>

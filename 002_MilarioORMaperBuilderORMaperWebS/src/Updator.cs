@@ -25,7 +25,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 if (fi.Name.Trim().ToUpper() != "KEYS")
                 {
                     FieldAttribute[] fas = (FieldAttribute[])fi.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
-                    if (fas != null)
+                    if (fas != null && fas.Length > 0)
                     {
                         string val = string.Empty;
                         if (fas[0].FieldType == "N")
@@ -51,11 +51,12 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 }
             }
             sql = sql.Substring(0, sql.Length - 1) + " where " + KeyWhere;
-            PkVal = PkVal.Substring(0, PkVal.Length - 1);
+            PkVal = PkVal.Length > 0 ? PkVal.Substring(0, PkVal.Length - 1) : PkVal;
             OleDbCommand cmd = new OleDbCommand(sql, MyConn.Conn,MyConn.MyTrans);
             if (cmd.ExecuteNonQuery() > 0)
             {
                 ARow.Keys = PkVal;
+                DbOperator.ClearObjPool(ARow.GetType());
             }
             else
             {
@@ -88,6 +89,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                     throw new Exception("更新失败");
                 }
             }
+            cmd.Dispose();
             return ARow;
         }
         public TableRow Update(TableRow ARow)
@@ -102,7 +104,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 if (fi.Name.Trim().ToUpper() != "KEYS")
                 {
                     FieldAttribute[] fas = (FieldAttribute[])fi.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
-                    if (fas != null)
+                    if (fas != null && fas.Length > 0)
                     {
                         string val = string.Empty;
                         if (fas[0].FieldType == "N")
@@ -117,7 +119,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 }
             }
             sql = sql.Substring(0, sql.Length - 1) + " where " + KeyWhere;
-            PkVal = PkVal.Substring(0, PkVal.Length - 1);
+            PkVal = PkVal.Length > 0 ? PkVal.Substring(0, PkVal.Length - 1) : PkVal;
             if (MyConn.ExecuteNoQuery(sql) > 0)
             {
                 ARow.Keys = PkVal;
