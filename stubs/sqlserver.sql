@@ -4,8 +4,9 @@ CREATE OR REPLACE VIEW sysobjects AS
     SELECT TABLE_NAME AS name, 'U' AS type FROM information_schema.TABLES
     WHERE TABLE_SCHEMA = DATABASE() AND TABLE_TYPE = 'BASE TABLE';
 
+-- MariaDB keeps no name for a primary key: PK_NAME is PK_<table>, the name the builder gives it.
 CREATE OR REPLACE PROCEDURE sp_pkeys(IN ATable VARCHAR(128))
-    SELECT COLUMN_NAME FROM information_schema.KEY_COLUMN_USAGE
+    SELECT COLUMN_NAME, CONCAT('PK_', TABLE_NAME) AS PK_NAME FROM information_schema.KEY_COLUMN_USAGE
     WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = ATable AND CONSTRAINT_NAME = 'PRIMARY'
     ORDER BY ORDINAL_POSITION;
 

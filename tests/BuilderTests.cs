@@ -141,13 +141,17 @@ namespace Milario.ORMaperBuilder.Tests
             DataColumn id = Pending(new DataColumn("Id"), "1>1", "int", "0", false);
             id.AutoIncrement = true;
             table.Columns.Add(id);
+            table.Columns.Add(Pending(new DataColumn("Data"), "1>1", "varbinary", "100", true));
+            table.Columns.Add(Pending(new DataColumn("Price"), "1>1", "numeric", "0", true));
             db.CommitTableChange(table);
+            Assert.Equal(typeof(decimal), table.Columns["Price"].DataType);
             db.GetDbStruct();
 
             Assert.False(Col("CmItem", "Qty").AllowDBNull);
             Assert.True(Col("CmItem", "Name").AllowDBNull);
             Assert.Equal("20", Col("CmItem", "Name").ExtendedProperties["DataLength"]);
             Assert.True(Col("CmItem", "Id").AutoIncrement);
+            Assert.Equal("100", Col("CmItem", "Data").ExtendedProperties["DataLength"]);
 
             DataColumn name = Col("CmItem", "Name");
             name.ColumnName = "Title";
@@ -158,7 +162,7 @@ namespace Milario.ORMaperBuilder.Tests
             db.GetDbStruct();
 
             table = db.GetTable("CmItem");
-            Assert.Equal(new[] { "Qty", "Title", "Id" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new[] { "Qty", "Title", "Id", "Data", "Price" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.False(table.Columns["Title"].AllowDBNull);
             Assert.Equal("30", table.Columns["Title"].ExtendedProperties["DataLength"]);
             Assert.Equal("float", table.Columns["Qty"].ExtendedProperties["TypeName"]);
@@ -228,7 +232,8 @@ namespace Milario.ORMaperBuilder.Tests
         [Fact]
         public void ExportWritesEntityClassesWithItsLog()
         {
-            string dir = ExportSetup("Ex.Data", "drop table if exists ExChild", "drop table if exists ExParent",
+            string dir = ExportSetup("Ex.Data", "drop table if exists ExChild", "drop table if exists ExParent", "drop table if exists ExNoKey",
+                "create table ExNoKey (Id int not null)",
                 "create table ExParent (Id int not null PRIMARY KEY)",
                 "create table ExChild (Id int not null PRIMARY KEY, ParentId int not null)",
                 "alter table \"ExChild\" add constraint \"FK_ExChild_ExParent\" FOREIGN KEY ([ParentId]) REFERENCES \"ExParent\"([Id])");
@@ -241,6 +246,7 @@ namespace Milario.ORMaperBuilder.Tests
             Assert.Contains("namespace Ex.Data", source);
             Assert.Contains("public class ExChild : MaperBase", source);
             Assert.Contains("public ExParent GetExParent()", source);
+            Assert.Contains("ExNoKey.GetExNoKeyList(\"select * from ExNoKey where 1=1\")[0];", File.ReadAllText(Path.Combine(dir, "ExNoKey.cs")));
 
             db.ExportSingleTable("ExChild");
             Assert.Equal(new[] { "ExChild.cs", "ExParent.cs" }, db.Files.Select(f => Path.GetFileName(f.FullName.Replace('\\', '/'))));

@@ -88,9 +88,11 @@ namespace Milario.ORMaperBuilder
             DataTable dt = ds.Tables[ATableName];
             if (dt == null) throw new Exception("未找到该表");
 
-            // The drop runs first so that a key already present does not block the add. If no such
+            // The drop runs first so that a key already present does not block the add. The key is
+            // dropped by the name GetDbStruct read (PkName), else by PK_<table>. If no such
             // constraint exists, the drop fails and the error is swallowed on purpose.
-            string FCmd = "alter table \"" + SafeName(ATableName) + "\" drop constraint \"PK_" + SafeName(ATableName.Trim()) + "\"";
+            string PkName = dt.ExtendedProperties.Contains("PkName") ? dt.ExtendedProperties["PkName"].ToString() : "PK_" + ATableName.Trim();
+            string FCmd = "alter table \"" + SafeName(ATableName) + "\" drop constraint \"" + SafeName(PkName) + "\"";
             OleDbCommand tc = new OleDbCommand(FCmd, conn);
             try
             {
@@ -114,6 +116,7 @@ namespace Milario.ORMaperBuilder
                 tc.CommandText = FCmd;
                 tc.ExecuteNonQuery();
                 dt.PrimaryKey = AKeys;
+                dt.ExtendedProperties["PkName"] = "PK_" + ATableName.Trim();
             }
             finally
             {
@@ -545,7 +548,7 @@ namespace Milario.ORMaperBuilder
                 MyFieldInfo[12].AllowAuto = false;
                 MyFieldInfo[12].AllowLenChange = false;
                 MyFieldInfo[12].DefaultLen = 9;
-                MyFieldInfo[12].TransType = Type.GetType("System.Int32");
+                MyFieldInfo[12].TransType = Type.GetType("System.Decimal");
                 
                 MyFieldInfo[13].DataType = "nvarchar";
                 MyFieldInfo[13].AllowAuto = false;
@@ -594,7 +597,7 @@ namespace Milario.ORMaperBuilder
                 
                 MyFieldInfo[21].DataType = "varbinary";
                 MyFieldInfo[21].AllowAuto = false;
-                MyFieldInfo[21].AllowLenChange = false;
+                MyFieldInfo[21].AllowLenChange = true;
                 MyFieldInfo[21].DefaultLen = 50;
                 MyFieldInfo[21].TransType = Type.GetType("System.Byte[]");
                 
@@ -764,6 +767,7 @@ namespace Milario.ORMaperBuilder
                             while (PkeyReader.Read())
                             {
                                 PColList.Add(ds.Tables[TableName].Columns[PkeyReader["COLUMN_NAME"].ToString()]);
+                                ds.Tables[TableName].ExtendedProperties["PkName"] = PkeyReader["PK_NAME"].ToString();
                             }
                             if (PColList.Count == 0)
                             {
@@ -999,8 +1003,9 @@ namespace Milario.ORMaperBuilder
                     ExportSingleTable(rel.ParentTable);
                 }
             }
-            catch 
+            catch (Exception ex)
             {
+                Console.WriteLine("导出表" + ATable.TableName + "失败!原因:" + ex.Message);
             }
             finally
             {
@@ -1492,6 +1497,8 @@ namespace Milario.ORMaperBuilder
                     else Filter = Filter + Col.ColumnName + " = \"+A" + Col.ColumnName + "+\" and ";
                 }
             }
+            // A table without a primary key gets a condition that holds for every row.
+            if (ATable.PrimaryKey.Length == 0) Filter = Filter + "1=1\"";
             if (Arg.Trim().Length > 0) Arg = Arg.Substring(0, Arg.Length - 1);
             if (PKey.Trim().Length > 0) PKey = PKey.Substring(0, PKey.Length - 1);
             AWriter.WriteLine("\t\t#region 静态方法");
@@ -1680,8 +1687,9 @@ namespace Milario.ORMaperBuilder
                     ExportWebServiceOperTable(rel.ParentTable);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Console.WriteLine("导出表" + ATable.TableName + "失败!原因:" + ex.Message);
             }
             finally
             {
@@ -1710,9 +1718,6 @@ namespace Milario.ORMaperBuilder
                 {
                     TableName = "tb" + TableName;
                 }
-                // This path is added before the write happens, so a file that fails to write still
-                // appears in Files.
-                if (!_Files.Contains(OutPutPath + "\\" + TableName + ".cs")) _Files.Add(OutPutPath + "\\" + TableName + ".cs");
                 fs = new FileStream(OutPutPath + "\\" + TableName + ".cs", FileMode.Create);
                 sw = new StreamWriter(fs, System.Text.Encoding.Unicode);
                 sw.WriteLine("using System;");
@@ -1736,12 +1741,14 @@ namespace Milario.ORMaperBuilder
                 sw.WriteLine("\t\t#endregion \r\n");
                 sw.WriteLine("\t}");
                 sw.WriteLine("}");
+                if (!_Files.Contains(OutPutPath + "\\" + TableName + ".cs")) _Files.Add(OutPutPath + "\\" + TableName + ".cs");
                 // IndexOf gives -1 when "tb" is absent and 0 when the name starts with it, so the
                 // operator class is written in both of those cases.
                 if (ATableName.IndexOf("tb") <= 0) ExportWebServiceOperTable(ATable);
             }
-            catch
+            catch (Exception ex)
             {
+                Console.WriteLine("导出表" + ATable.TableName + "失败!原因:" + ex.Message);
             }
             finally
             {
