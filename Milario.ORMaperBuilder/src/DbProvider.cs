@@ -331,8 +331,8 @@ namespace Milario.ORMaperBuilder
                     // type takes a length and which CLR type the column should have. When
                     // TransType is null, as it is for the char and text families, the column falls
                     // back to String.
-                    Milario.ORMaperBuilder.FieldInfo[] FInfo = GetDataType();
-                    foreach (Milario.ORMaperBuilder.FieldInfo FType in FInfo)
+                    FieldInfo[] FInfo = GetDataType();
+                    foreach (FieldInfo FType in FInfo)
                     {
                         if (FType.DataType.Trim().ToUpper() == Col.ExtendedProperties["TypeName"].ToString().Trim().ToUpper())
                         {
@@ -374,8 +374,7 @@ namespace Milario.ORMaperBuilder
                                     // the second statement tightens the column to NOT NULL after
                                     // the add.
                                     FCmd += "|";
-                                    string TCmd = FCmd;
-                                    FCmd = TCmd + "alter table \"" + SafeName(ATable.TableName) + "\" alter column\"" + SafeName(Col.ColumnName) + "\" " + Col.ExtendedProperties["TypeName"].ToString();
+                                    FCmd = FCmd + "alter table \"" + SafeName(ATable.TableName) + "\" alter column\"" + SafeName(Col.ColumnName) + "\" " + Col.ExtendedProperties["TypeName"].ToString();
                                     if (AllowLenChange) FCmd = FCmd + "(" + Col.ExtendedProperties["DataLength"].ToString() + ")";
                                     FCmd = FCmd + " not null";
                                 }
@@ -393,10 +392,9 @@ namespace Milario.ORMaperBuilder
 
                             if (Col.ColumnName.Trim().ToUpper() != Col.ExtendedProperties["SavedName"].ToString().Trim().ToUpper())
                             {
-                                string TCmd = FCmd;
                                 // sp_rename with 'COLUMN' needs the "table.column" form, and the
                                 // whole string is quoted as one literal.
-                                FCmd = TCmd + "|EXECUTE sp_rename '" + SafeText(ATable.TableName + "." + Col.ExtendedProperties["SavedName"].ToString()) + "', '" + SafeText(Col.ColumnName) + "', 'COLUMN'";
+                                FCmd = FCmd + "|EXECUTE sp_rename '" + SafeText(ATable.TableName + "." + Col.ExtendedProperties["SavedName"].ToString()) + "', '" + SafeText(Col.ColumnName) + "', 'COLUMN'";
                             }
                             break;
                         case "1<1":
@@ -451,30 +449,16 @@ namespace Milario.ORMaperBuilder
         }
         #endregion
 
-        /// <summary>
-        /// One entry for each SQL Server type the editor offers. AllowLenChange controls whether
-        /// "(length)" is written in the DDL. TransType is the CLR type used for generated members;
-        /// when it is null, String is used.
-        /// </summary>
-        public struct FieldInfo
-        {
-            public string DataType;
-            public bool AllowAuto;
-            public bool AllowLenChange;
-            public int DefaultLen;
-            public Type TransType;
-        }
-
-        Milario.ORMaperBuilder.FieldInfo[] MyFieldInfo;
+        FieldInfo[] MyFieldInfo;
         /// <summary>
         /// The table is built once and cached. Callers get the same array instance each time, so
         /// writing to its elements changes later lookups.
         /// </summary>
-        public Milario.ORMaperBuilder.FieldInfo[] GetDataType()
+        public FieldInfo[] GetDataType()
         {
             if (MyFieldInfo == null)
             {
-                MyFieldInfo = new Milario.ORMaperBuilder.FieldInfo[24];
+                MyFieldInfo = new FieldInfo[24];
                 MyFieldInfo[0].DataType = "bigint";
                 MyFieldInfo[0].AllowAuto = true;
                 MyFieldInfo[0].AllowLenChange = false;
