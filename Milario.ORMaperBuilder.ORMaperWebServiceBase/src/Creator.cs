@@ -20,7 +20,6 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             string FieldValue = string.Empty;
             string PkVal = string.Empty;
             FieldInfo[] fis = ARow.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
-            string SelectSql = string.Empty;
             FieldInfo _AutoField = null;
             System.Collections.Specialized.OrderedDictionary ht = new System.Collections.Specialized.OrderedDictionary();
             foreach (FieldInfo fi in fis)
@@ -81,8 +80,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 {
                     try
                     {
-                        SelectSql = "SELECT @@IDENTITY";
-                        object objID = MyConn.ExecuteScalar(SelectSql);
+                        object objID = MyConn.ExecuteScalar("SELECT @@IDENTITY");
                         if (objID != null)
                             _AutoField.SetValue(ARow, Convert.ChangeType(objID, _AutoField.FieldType));
                         FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
@@ -107,7 +105,6 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             string FieldValue = string.Empty;
             string PkVal = string.Empty;
             FieldInfo[] fis = ARow.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
-            string SelectSql = string.Empty;
             FieldInfo _AutoField = null;
             foreach (FieldInfo fi in fis)
             {
@@ -148,8 +145,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                 {
                     try
                     {
-                        SelectSql = "SELECT @@IDENTITY";
-                        object objID = MyConn.ExecuteScalar(SelectSql);
+                        object objID = MyConn.ExecuteScalar("SELECT @@IDENTITY");
                         if (objID != null)
                             _AutoField.SetValue(ARow, Convert.ChangeType(objID, _AutoField.FieldType));
                         FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);

@@ -53,8 +53,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 		/// </summary>
 		public TableRow[] GetTableRows(Type ATableType , string  ASQL)
 		{
-			string  sql = ASQL;
-			OleDbDataReader  reader = MyConn.ExcuteReader(sql);
+			OleDbDataReader  reader = MyConn.ExcuteReader(ASQL);
 						
 			if(reader == null)
 				return null;
@@ -148,9 +147,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 		/// </summary>
 		public OleDbDataReader GetTableRows(string  ASQL)
         {
-			string  sql = ASQL;
-			OleDbDataReader  reader = MyConn.ExcuteReader(sql);
-			return reader ;
+			return MyConn.ExcuteReader(ASQL);
 		}
 	}
 
@@ -384,8 +381,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			try
 			{
 				Selector Selector = new Selector(MyConn);
-				TableRow[] Rows = Selector.GetTableRows(ATableType , ASQL);
-				return Rows;
+				return Selector.GetTableRows(ATableType , ASQL);
 			}
 			finally
 			{
@@ -567,8 +563,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			try
 			{
 				Selector Selector = new Selector(MyConn);
-				OleDbDataReader Reader = Selector.GetTableRows( ASQL);
-				return Reader;
+				return Selector.GetTableRows( ASQL);
 			}
 			finally
 			{
@@ -684,8 +679,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			try
 			{
 				Updator Updator = new Updator(MyConn);
-				TableRow Row = Updator.Update(ARow);
-				return Row;
+				return Updator.Update(ARow);
 			}
 			finally
 			{
@@ -699,8 +693,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			try
 			{
 				Updator Updator = new Updator(MyConn);
-				TableRow Row = Updator.UpdateImage(ARow);
-				return Row;
+				return Updator.UpdateImage(ARow);
 			}
 			finally
 			{
@@ -715,8 +708,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 			try
 			{
 				Updator Updator = new Updator(MyConn);
-				TableRow [] Rows = Updator.Update(ARows) ;
-				return Rows;
+				return Updator.Update(ARows) ;
 			}
 			finally
 			{
@@ -889,17 +881,15 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 				
 				case "System.DateTime":
 					DateTime tmpDate = (DateTime)retVal;
-					string ts = tmpDate.ToShortDateString() + " " + tmpDate.ToShortTimeString() ;
 					if(tmpDate == DateTime.MinValue)
 						return "" ;
 					else
 					{
-						return ts ;
+						return tmpDate.ToShortDateString() + " " + tmpDate.ToShortTimeString() ;
 					}
 					
 				case "System.Boolean":
-					bool bt = (bool )retVal ;
-					if(bt)
+					if((bool)retVal)
 						return "1";
 					else
 						return "0";

@@ -77,8 +77,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
         }
         public void Delete(string ASQL)
         {
-            string sql = ASQL;
-            if (MyConn.ExecuteNoQuery(sql) < 0)
+            if (MyConn.ExecuteNoQuery(ASQL) < 0)
             {
                 throw new Exception("删除失败");
             }

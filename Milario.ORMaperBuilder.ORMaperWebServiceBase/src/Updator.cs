@@ -147,8 +147,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
         }
         public int Update(string ASQL)
         {
-            string sql = ASQL;
-            return MyConn.ExecuteNoQuery(sql);
+            return MyConn.ExecuteNoQuery(ASQL);
         }
         private static string BuildKeyWhere(TableRow ARow)
         {
