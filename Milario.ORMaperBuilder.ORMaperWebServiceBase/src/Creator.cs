@@ -20,7 +20,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             string FieldValue = string.Empty;
             string PkVal = string.Empty;
             FieldInfo[] fis = ARow.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
-            FieldInfo _AutoField = null;
+            FieldInfo AutoField = null;
             System.Collections.Specialized.OrderedDictionary ht = new System.Collections.Specialized.OrderedDictionary();
             foreach (FieldInfo fi in fis)
             {
@@ -50,7 +50,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                         }
                         else
                         {
-                            _AutoField = fi;
+                            AutoField = fi;
                         }
                         if (fas[0].IsPK && !fas[0].IsAuto)
                             PkVal += fas[0].FieldName + "｜" + val + "＃";
@@ -65,9 +65,9 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             {
                 foreach (DictionaryEntry d in ht)
                 {
-                    OleDbParameter oo = new OleDbParameter(d.Key.ToString(),OleDbType.VarBinary);
-                    oo.Value = d.Value;
-                    cmd.Parameters.Add(oo);
+                    OleDbParameter param = new OleDbParameter(d.Key.ToString(),OleDbType.VarBinary);
+                    param.Value = d.Value;
+                    cmd.Parameters.Add(param);
                 }
             }
             if (cmd.ExecuteNonQuery() == 0)
@@ -76,14 +76,14 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             }
             else
             {
-                if (_AutoField != null)
+                if (AutoField != null)
                 {
                     try
                     {
                         object objID = MyConn.ExecuteScalar("SELECT @@IDENTITY");
                         if (objID != null)
-                            _AutoField.SetValue(ARow, Convert.ChangeType(objID, _AutoField.FieldType));
-                        FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
+                            AutoField.SetValue(ARow, Convert.ChangeType(objID, AutoField.FieldType));
+                        FieldAttribute[] fac = (FieldAttribute[])AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
                         if (fac[0].IsPK)
                             PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";
                     }
@@ -105,7 +105,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             string FieldValue = string.Empty;
             string PkVal = string.Empty;
             FieldInfo[] fis = ARow.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
-            FieldInfo _AutoField = null;
+            FieldInfo AutoField = null;
             foreach (FieldInfo fi in fis)
             {
                 if (fi.Name.Trim().ToUpper() != "KEYS")
@@ -125,7 +125,7 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
                         }
                         else
                         {
-                            _AutoField = fi;
+                            AutoField = fi;
                         }
                         if (fas[0].IsPK && !fas[0].IsAuto)
                             PkVal += fas[0].FieldName + "｜" + val + "＃";
@@ -141,14 +141,14 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
             }
             else
             {
-                if (_AutoField != null)
+                if (AutoField != null)
                 {
                     try
                     {
                         object objID = MyConn.ExecuteScalar("SELECT @@IDENTITY");
                         if (objID != null)
-                            _AutoField.SetValue(ARow, Convert.ChangeType(objID, _AutoField.FieldType));
-                        FieldAttribute[] fac = (FieldAttribute[])_AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
+                            AutoField.SetValue(ARow, Convert.ChangeType(objID, AutoField.FieldType));
+                        FieldAttribute[] fac = (FieldAttribute[])AutoField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute"), false);
                         if (fac[0].IsPK)
                             PkVal += fac[0].FieldName + "｜" + objID.ToString() + "＃";
                     }

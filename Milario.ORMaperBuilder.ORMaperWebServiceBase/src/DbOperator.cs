@@ -473,40 +473,40 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 				if(Rows == null)
 					return null;
 				
-				ArrayList RR = new ArrayList();
+				ArrayList Found = new ArrayList();
 				foreach(TableRow row in Rows)
 				{
-					RR.Add(row);
+					Found.Add(row);
 				}
 
 				FieldInfo[] RowFields = ARow.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
 				foreach(FieldInfo RowField in RowFields)
 				{
-					ArrayList GG = new ArrayList();
+					ArrayList Matched = new ArrayList();
 					FieldAttribute[] Attributes = (FieldAttribute[])RowField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute") , false);
 					if(Attributes!=null && Attributes.Length >0 && Attributes[0].IsPK)
 					{
-						foreach(TableRow row in RR)
+						foreach(TableRow row in Found)
 						{
 							if(GetFieldsValue(RowField , ARow ).ToString().Trim() == GetFieldsValue(RowField , row ).ToString().Trim())
 							{
-								GG.Add(row);
+								Matched.Add(row);
 							}
 						}
-						if(GG.Count ==0)
+						if(Matched.Count ==0)
 						{
 							return null;
 						}
 						else
 						{
-							RR = GG;
+							Found = Matched;
 						}
 					}
 				}
 				
-				if(RR.Count > 0)
+				if(Found.Count > 0)
 				{
-					return (TableRow)	RR[0] ;
+					return (TableRow)	Found[0] ;
 				}
 				
 			}
@@ -585,16 +585,16 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 				if(Rows == null)
 					return null;
 				
-				ArrayList RR = new ArrayList();
+				ArrayList Found = new ArrayList();
 				foreach(TableRow row in Rows)
 				{
-					RR.Add(row);
+					Found.Add(row);
 				}
 
 				FieldInfo[] RowFields = ARow.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
 				foreach(FieldInfo RowField in RowFields)
 				{
-					ArrayList GG = new ArrayList();
+					ArrayList Matched = new ArrayList();
 					FieldAttribute[] Attributes = (FieldAttribute[])RowField.GetCustomAttributes(Type.GetType("Milario.ORMaperBuilder.ORMaperWebServiceBase.FieldAttribute") , false);
 					if(Attributes!=null && Attributes.Length >0 )
 					{
@@ -608,29 +608,29 @@ namespace Milario.ORMaperBuilder.ORMaperWebServiceBase
 
 						if(aValue != "" && aValue != "0")
 						{
-							foreach(TableRow row in RR)
+							foreach(TableRow row in Found)
 							{
 							
 								if(aValue == GetFieldsValue(RowField , row ).ToString().Trim())
 								{
-									GG.Add(row);
+									Matched.Add(row);
 								}
 							}
-							if(GG.Count ==0)
+							if(Matched.Count ==0)
 							{
 								return null;
 							}
 							else
 							{
-								RR = GG;
+								Found = Matched;
 							}
 						}
 					}
 				}
-				TableRow[] newRows = new TableRow[RR.Count];
-				for(int i=0;i<RR.Count;i++)
+				TableRow[] newRows = new TableRow[Found.Count];
+				for(int i=0;i<Found.Count;i++)
 				{
-					newRows[i] = (TableRow) RR[i] ;		
+					newRows[i] = (TableRow) Found[i] ;		
 				}
 				return  newRows;
 				
