@@ -1092,16 +1092,16 @@ namespace Milario.ORMaperBuilder
             AWriter.WriteLine("\t\t/// 完全构造函数，用于得到表" + ATable.TableName + "中某特定行所有信息");
             AWriter.WriteLine("\t\t/// </summary>");
             AWriter.WriteLine("\t\t/// <remarks>Sample Author</remarks>");
-            string PKey = "";
+            string Arg = "";
             foreach (DataColumn Col in ATable.Columns)
             {
                 // The parameter type is the second segment of the CLR type name. For example,
                 // System.Int32 gives Int32, and System.Byte[] gives Byte[].
-                PKey = PKey + Col.DataType.ToString().Split('.')[1].Trim() + " A" + Col.ColumnName + ",";
+                Arg = Arg + Col.DataType.ToString().Split('.')[1].Trim() + " A" + Col.ColumnName + ",";
             }
-            if (PKey.Trim().Length > 0) PKey = PKey.Substring(0, PKey.Length - 1);
+            if (Arg.Trim().Length > 0) Arg = Arg.Substring(0, Arg.Length - 1);
 
-            AWriter.WriteLine("\t\tprivate " + ATable.TableName + "(" + PKey + ") : this()");
+            AWriter.WriteLine("\t\tprivate " + ATable.TableName + "(" + Arg + ") : this()");
             AWriter.WriteLine("\t\t{");
             foreach (DataColumn Col in ATable.Columns)
             {
@@ -1460,12 +1460,10 @@ namespace Milario.ORMaperBuilder
             }
 
             string Arg = "";
-            string PKey = "";
             string Filter = "\"select * from " + ATable.TableName + " where ";
             foreach (DataColumn Col in ATable.PrimaryKey)
             {
                 Arg = Arg + Col.DataType.ToString().Split('.')[1] + " A" + Col.ColumnName + ",";
-                PKey = PKey + Col.ColumnName + ",";
                 if (!Col.DataType.IsValueType || Col.DataType.ToString() == "System.DateTime")
                 {
                     // The last key column is found by reference so that " and " is left off after
@@ -1484,7 +1482,6 @@ namespace Milario.ORMaperBuilder
             // A table without a primary key gets a condition that holds for every row.
             if (ATable.PrimaryKey.Length == 0) Filter = Filter + "1=1\"";
             if (Arg.Trim().Length > 0) Arg = Arg.Substring(0, Arg.Length - 1);
-            if (PKey.Trim().Length > 0) PKey = PKey.Substring(0, PKey.Length - 1);
             AWriter.WriteLine("\t\t#region 静态方法");
             //静态加载函数，设置为延迟功能
             string CKey = ""; string CVal = "";
@@ -1582,24 +1579,24 @@ namespace Milario.ORMaperBuilder
             AWriter.WriteLine("\t\t\t\twhile(dr.Read())");
             AWriter.WriteLine("\t\t\t\t{");
 
-            string CVal2 = "";
+            string ReaderVal = "";
             foreach (DataColumn Col in ATable.Columns)
             {
                 string CDataType = Col.DataType.ToString().Split('.')[1];
                 // Array types such as Byte[] have no Convert.To method, so they are cast instead.
                 if (CDataType.IndexOf("[]") < 0)
                 {
-                    CVal2 = CVal2 + "Convert.To" + CDataType + "(dr[\"" + Col.ColumnName + "\"]),";
+                    ReaderVal = ReaderVal + "Convert.To" + CDataType + "(dr[\"" + Col.ColumnName + "\"]),";
                 }
                 else
                 {
-                    CVal2 = CVal2 + "(" + CDataType + ")(dr[\"" + Col.ColumnName + "\"]),";
+                    ReaderVal = ReaderVal + "(" + CDataType + ")(dr[\"" + Col.ColumnName + "\"]),";
                 }
             }
-            if (CVal2.Trim().Length > 0) CVal2 = CVal2.Substring(0, CVal2.Length - 1);
+            if (ReaderVal.Trim().Length > 0) ReaderVal = ReaderVal.Substring(0, ReaderVal.Length - 1);
             // The values are passed in column order to match the private all-column constructor
             // written by WriteConstructor.
-            AWriter.WriteLine("\t\t\t\t\tal.Add(new " + ATable.TableName + "(" + CVal2 + "));");
+            AWriter.WriteLine("\t\t\t\t\tal.Add(new " + ATable.TableName + "(" + ReaderVal + "));");
             AWriter.WriteLine("\t\t\t\t}");
             AWriter.WriteLine("\t\t\t\tdr.Close();");
             AWriter.WriteLine("\t\t\t\tif(al.Count==0) return null;");
